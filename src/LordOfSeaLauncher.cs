@@ -173,6 +173,15 @@ namespace LordOfSeaLauncher
         }
     }
 
+    /// <summary>Güncellemenin aşaması.</summary>
+    public enum PatchPhase
+    {
+        FetchingList,
+        Checking,
+        Downloading,
+        Finalizing
+    }
+
     public class PatchProgress
     {
         public PatchPhase Phase;
@@ -258,6 +267,29 @@ namespace LordOfSeaLauncher
                 throw new InvalidDataException("latest.json geçersiz");
             Signature.VerifyLatest(info);   // imzasız / kurcalanmış manifest kabul edilmez
             return info;
+        }
+
+        /// <summary>
+        /// latest.json çalışan sürümden farklı bir launcher ilan ediyorsa onu indirir, ölçüsünü ve
+        /// SHA-256'sını imzalı değerlerle karşılaştırır ve exePath'in yerine koyar (eskisi
+        /// exePath.old olur). Launcher değiştiyse true döner.
+        /// </summary>
+        public async Task<bool> UpdateLauncherAsync(LatestInfo latest, string currentVersion, string exePath, CancellationToken ct)
+        {
+            LauncherInfo li = latest.Launcher;
+            if (li == null || string.IsNullOrEmpty(li.Version) || li.Version == currentVersion)
+                return false;
+            byte[] b = await GetBytesAsync(li.Url, ct);
+            if (b.Length != li.Size || !string.Equals(Hex(Sha(b)), li.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new UntrustedUpdateException("launcher güncellemesi imzalı değerlerle uyuşmuyor");
+            string newPath = exePath + ".new";
+            string oldPath = exePath + ".old";
+            File.WriteAllBytes(newPath, b);
+            TryDelete(oldPath);
+            // Çalışan exe silinemez ama yeniden adlandırılabilir.
+            File.Move(exePath, oldPath);
+            File.Move(newPath, exePath);
+            return true;
         }
 
         /// <summary>
@@ -663,7 +695,8 @@ namespace LordOfSeaLauncher
         {
             // The ticks query parameter keeps caches from serving an old latest.json or manifest.
             // "&" is used when the path already has a query.
-            string u = baseUrl + rel + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
+            // A relative path is resolved against baseUrl; an absolute URL is used as it is.
+            string u = new Uri(new Uri(baseUrl), rel) + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
             using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 cts.CancelAfter(ListTimeout);
