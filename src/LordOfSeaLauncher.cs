@@ -696,7 +696,7 @@ namespace LordOfSeaLauncher
             // The ticks query parameter keeps caches from serving an old latest.json or manifest.
             // "&" is used when the path already has a query.
             // A relative path is resolved against baseUrl; an absolute URL is used as it is.
-            string u = new Uri(new Uri(baseUrl), rel) + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
+            string u = new Uri(new Uri(baseUrl), rel).AbsoluteUri + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
             using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 cts.CancelAfter(ListTimeout);

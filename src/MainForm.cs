@@ -180,7 +180,8 @@ namespace LordOfSeaLauncher
 
         private static void Open(string url)
         {
-            try { Process.Start(url); }
+            // Mono, Linux'ta adresi kabukla açamaz; orada xdg-open açar.
+            try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url)); }
             catch (Exception ex) { Program.Log("bağlantı açılamadı: " + url + " (" + ex.Message + ")"); }
         }
 
