@@ -366,6 +366,9 @@ namespace LordOfSeaLauncher
 
             // All tasks are created at once, but at most four download at a time.
             SemaphoreSlim gate = new SemaphoreSlim(Parallel);
+            // Files with the same content share their part files, so they download one at a time.
+            Dictionary<string, SemaphoreSlim> sameContent = needed.Select(f => f.Sha256.ToLowerInvariant()).Distinct()
+                .ToDictionary(h => h, h => new SemaphoreSlim(1));
             object sync = new object();
             int finished = 0;
 
@@ -388,6 +391,8 @@ namespace LordOfSeaLauncher
 
             List<Task> tasks = needed.Select(async f =>
             {
+                SemaphoreSlim turn = sameContent[f.Sha256.ToLowerInvariant()];
+                await turn.WaitAsync(ct);
                 await gate.WaitAsync(ct);
                 try
                 {
@@ -395,7 +400,7 @@ namespace LordOfSeaLauncher
                     lock (sync) { newState.Files[f.Path] = done2; finished++; }
                     add(0);
                 }
-                finally { gate.Release(); }
+                finally { gate.Release(); turn.Release(); }
             }).ToList();
 
             // Hata olsa da tamamlanan dosyalar durum dosyasına kaydedilir.
@@ -568,7 +573,8 @@ namespace LordOfSeaLauncher
             string outTmp = Path.Combine(dlDir, f.Sha256.ToLowerInvariant() + ".part");
             try
             {
-                using (FileStream rawFs = new FileStream(raw, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, true))
+                // A zero-byte object is never fetched, so its empty part file is created here.
+                using (FileStream rawFs = new FileStream(raw, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read, 1048576, true))
                 using (Stream src = f.Gz > 0 ? (Stream)new GZipStream(rawFs, CompressionMode.Decompress) : rawFs)
                 using (SHA256 sha = SHA256.Create())
                 using (FileStream outFs = new FileStream(outTmp, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, true))

@@ -125,12 +125,18 @@ namespace LordOfSeaLauncher.Tests
             Assert.Equal(3, last.FilesDone);
 
             byte[] text2 = Encoding.UTF8.GetBytes("yeni sürüm");
-            Publish("2.0", new Dictionary<string, byte[]> { { "LordOfSea.exe", exe }, { "data/text.txt", text2 } });
+            // Aynı içerikli iki dosya aynı anda, boş dosya da ayrıca indirilir.
+            byte[] pak = Random(4 * 1024 * 1024, 3);
+            Publish("2.0", new Dictionary<string, byte[]> { { "LordOfSea.exe", exe }, { "data/text.txt", text2 }, { "data/a.pak", pak }, { "data/b.pak", pak }, { "data/bos.txt", new byte[0] } });
 
             PatchResult r2 = await Update();
 
-            Assert.Equal(1, r2.Downloaded);
+            Assert.Equal(4, r2.Downloaded);
             Assert.Equal(text2, File.ReadAllBytes(Local("data/text.txt")));
+            Assert.Equal(pak, File.ReadAllBytes(Local("data/b.pak")));
+            // Aynı nesne iki kez, denemeler çakışmadan istenir.
+            Assert.Equal(2, serverLog.ToString().Split('\n').Count(l => l.Contains(Hex(pak))));
+            Assert.Empty(File.ReadAllBytes(Local("data/bos.txt")));
             Assert.False(File.Exists(Local("data/old.bin")));
             Assert.Equal("2.0", NewPatcher().InstalledVersion);
         }

@@ -124,7 +124,8 @@ namespace LordOfSeaLauncher.Stubs
                     log.WriteLine("404 " + rel);
                     return;
                 }
-                using (FileStream fs = File.OpenRead(path))
+                // Yanıt kapanmadan yeniden yayımlanan dosya yazılabilsin.
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     long from = 0;
                     string range = c.Request.Headers["Range"];
