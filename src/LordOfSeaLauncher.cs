@@ -47,16 +47,16 @@ namespace LordOfSeaLauncher
             // the "\n" separator and the lowercasing of hashes must not change. Otherwise every
             // descriptor already signed stops verifying. With no launcher section, the version and
             // url lines end at "=", sha256 is empty and size is "0".
-            LauncherInfo sl = Launcher;
+            LauncherInfo launcher = Launcher;
             return string.Join("\n", new[] {
                 "LOS-PATCH-v1",
                 "version=" + Version,
                 "manifest=" + Manifest,
                 "manifestSha256=" + (ManifestSha256 ?? "").ToLowerInvariant(),
-                "launcher.version=" + (sl != null ? sl.Version : null),
-                "launcher.url=" + (sl != null ? sl.Url : null),
-                "launcher.sha256=" + ((sl != null ? sl.Sha256 : null) ?? "").ToLowerInvariant(),
-                "launcher.size=" + (sl != null ? sl.Size : 0L).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "launcher.version=" + (launcher != null ? launcher.Version : null),
+                "launcher.url=" + (launcher != null ? launcher.Url : null),
+                "launcher.sha256=" + ((launcher != null ? launcher.Sha256 : null) ?? "").ToLowerInvariant(),
+                "launcher.size=" + (launcher != null ? launcher.Size : 0L).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "notice=" + Notice
             });
         }
@@ -205,7 +205,7 @@ namespace LordOfSeaLauncher
 
     public class UntrustedUpdateException : Exception
     {
-        public UntrustedUpdateException(string m) : base(m) { }
+        public UntrustedUpdateException(string message) : base(message) { }
     }
 
     /// <summary>İndirmeye başlamadan önce boş alan yetmezse fırlatılır.</summary>
@@ -276,11 +276,11 @@ namespace LordOfSeaLauncher
         /// </summary>
         public async Task<bool> UpdateLauncherAsync(LatestInfo latest, string currentVersion, string exePath, CancellationToken ct)
         {
-            LauncherInfo li = latest.Launcher;
-            if (li == null || string.IsNullOrEmpty(li.Version) || li.Version == currentVersion)
+            LauncherInfo launcher = latest.Launcher;
+            if (launcher == null || string.IsNullOrEmpty(launcher.Version) || launcher.Version == currentVersion)
                 return false;
-            byte[] b = await GetBytesAsync(li.Url, ct);
-            if (b.Length != li.Size || !string.Equals(Hex(Sha(b)), li.Sha256, StringComparison.OrdinalIgnoreCase))
+            byte[] b = await GetBytesAsync(launcher.Url, ct);
+            if (b.Length != launcher.Size || !string.Equals(Hex(Sha(b)), launcher.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new UntrustedUpdateException("launcher güncellemesi imzalı değerlerle uyuşmuyor");
             string newPath = exePath + ".new";
             string oldPath = exePath + ".old";
@@ -300,14 +300,14 @@ namespace LordOfSeaLauncher
             IProgress<PatchProgress> progress, CancellationToken ct)
         {
             progress.Report(new PatchProgress { Phase = PatchPhase.FetchingList });
-            byte[] mb = await GetBytesAsync(latest.Manifest, ct);
+            byte[] manifestBytes = await GetBytesAsync(latest.Manifest, ct);
 
             // A missing ManifestSha256 never equals a computed hash, so an unsigned manifest hash
             // always throws. Hex is lowercase, but the signed value may be in either case.
-            if (!string.Equals(Hex(Sha(mb)), latest.ManifestSha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Hex(Sha(manifestBytes)), latest.ManifestSha256, StringComparison.OrdinalIgnoreCase))
                 throw new UntrustedUpdateException("manifest hash'i imzalı değerle uyuşmuyor");
 
-            GameManifest manifest = Json.Parse<GameManifest>(Encoding.UTF8.GetString(mb));
+            GameManifest manifest = Json.Parse<GameManifest>(Encoding.UTF8.GetString(manifestBytes));
             Validate(manifest);
             // This ties the manifest to the signed version, so a validly hashed manifest of
             // another release is rejected.
@@ -396,8 +396,8 @@ namespace LordOfSeaLauncher
                 await gate.WaitAsync(ct);
                 try
                 {
-                    LocalFile done2 = await DownloadWithRetryAsync(f, dlDir, add, ct);
-                    lock (sync) { newState.Files[f.Path] = done2; finished++; }
+                    LocalFile downloaded = await DownloadWithRetryAsync(f, dlDir, add, ct);
+                    lock (sync) { newState.Files[f.Path] = downloaded; finished++; }
                     add(0);
                 }
                 finally { gate.Release(); turn.Release(); }
@@ -762,14 +762,14 @@ namespace LordOfSeaLauncher
         private sealed class RateLimiter
         {
             private readonly long bytesPerSec;
-            private readonly object l = new object();
+            private readonly object sync = new object();
             private DateTime windowStart = DateTime.UtcNow;
             private long windowBytes;
             public RateLimiter(long bytesPerSec) { this.bytesPerSec = bytesPerSec; }
             public Task WaitAsync(int n, CancellationToken ct)
             {
                 TimeSpan wait;
-                lock (l)
+                lock (sync)
                 {
                     DateTime now = DateTime.UtcNow;
                     // The window restarts after 2 s. One limiter is shared by all parallel

@@ -82,9 +82,9 @@ namespace LordOfSeaLauncher.Tests
         /// <summary>Elle yazılmış bir manifesti, hash'i doğru ve imzalı bir latest.json ile yayımlar.</summary>
         private void PublishManifest(string latestVersion, GameManifest m)
         {
-            byte[] mb = Encoding.UTF8.GetBytes(Json.Write(m));
-            File.WriteAllBytes(Path.Combine(www, "manifest.json"), mb);
-            PatchServer.WriteLatest(www, new LatestInfo { Version = latestVersion, Manifest = "manifest.json", ManifestSha256 = Hex(mb) });
+            byte[] manifestBytes = Encoding.UTF8.GetBytes(Json.Write(m));
+            File.WriteAllBytes(Path.Combine(www, "manifest.json"), manifestBytes);
+            PatchServer.WriteLatest(www, new LatestInfo { Version = latestVersion, Manifest = "manifest.json", ManifestSha256 = Hex(manifestBytes) });
         }
 
         private Patcher NewPatcher(int speedLimitMBps = 0)

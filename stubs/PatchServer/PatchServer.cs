@@ -63,10 +63,10 @@ namespace LordOfSeaLauncher.Stubs
                 WriteFile(outDir, f.ObjectUrl, f.Gz > 0 ? gz : data);
                 manifest.Files.Add(f);
             }
-            byte[] mb = Encoding.UTF8.GetBytes(Json.Write(manifest));
-            WriteFile(outDir, "manifest.json", mb);
+            byte[] manifestBytes = Encoding.UTF8.GetBytes(Json.Write(manifest));
+            WriteFile(outDir, "manifest.json", manifestBytes);
 
-            LatestInfo info = new LatestInfo { Version = version, Manifest = "manifest.json", ManifestSha256 = Hex(mb), Notice = notice };
+            LatestInfo info = new LatestInfo { Version = version, Manifest = "manifest.json", ManifestSha256 = Hex(manifestBytes), Notice = notice };
             if (launcherFile != null)
             {
                 byte[] lb = File.ReadAllBytes(launcherFile);
